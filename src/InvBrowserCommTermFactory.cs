@@ -3,7 +3,7 @@ using System.Windows.Threading;
 using Autodesk.Inventor.IPC;
 using Autodesk.Inventor.UIModel.Browser;
 
-using static System.Windows.DispatcherPriority;
+using static System.Windows.Threading.DispatcherPriority;
 
 
 namespace Autodesk.Inventor.UIModel.Browser

@@ -455,7 +455,7 @@ namespace Autodesk.Inventor.UIModel.Browser
                     // Clicks on unnamed or unknown parts are not forwarded, and Handled is left
                     // untouched. For a recognised part, Handled is set to bHandled even when that
                     // is false.
-                    if (part != BrowserPartEnum.None)
+                    if (part != BrowserPartEnum.PART_None)
                     {
                         handler(br, part);
                         e.Handled = bHandled;

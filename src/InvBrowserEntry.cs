@@ -8,7 +8,6 @@ using System.Linq;
 
 using System.Windows;
 using System.Windows.Media;
-using Autodesk.Inventor.UIModel.Editor;
 
 using AdUiaSupport.Uia;
 

@@ -424,7 +424,7 @@ public class InvBrowserRoot : IList, INotifyCollectionChanged, INotifyPropertyCh
         // Cancelled and finished still count as in search until EndSearch.
         if (IsInSearch)
         {
-            SearchState = bCancel ? SearchStatus.SearchCancelled : SearchStatus.SearchFinished;
+            SearchState = bCancel ? SearchStatus.SearchCanceled : SearchStatus.SearchCompleted;
         }
     }
 

@@ -9,7 +9,6 @@ using Autodesk.UIModel;
 using System.Collections.Generic;
 using Autodesk.Inventor.InvRibbonUIResources;
 using System.Linq;
-using IPC;
 using System.Windows.Media;
 
 namespace Autodesk.Inventor.UIModel.Browser

@@ -2,7 +2,6 @@ using System.Windows.Interop;
 using Autodesk.UIModel;
 using Autodesk.Inventor.InvRibbonUIResources;
 using System.Windows;
-using IPC;
 using Autodesk.InventorBuilder;
 
 namespace Autodesk.Inventor.UIModel.Browser

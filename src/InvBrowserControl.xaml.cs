@@ -107,6 +107,7 @@ namespace Autodesk.Inventor.UIModel.Browser
         public InvBrowserControl()
         {
             InitializeComponent();
+            Resources.MergedDictionaries.Add(Module.Templates);
 
             _delayedEditLabelAction = new DelayedEditLabelAction(this);
         }
@@ -476,8 +477,9 @@ namespace Autodesk.Inventor.UIModel.Browser
                                       var text = sender as TextBox;
                                       if (text != null)
                                       {
-                                          // Restore the TextBox content in case the Browser modifies the node label during TriggerEvent - in BrowserUtil.GetBrowserEvents().OnRenameNode()
-                                          if (e.Key == Key.Enter)
+                                          // Escape restores the initial text, so the rename sent on focus loss keeps the old
+                                          // name; Enter keeps the typed text.
+                                          if (e.Key == Key.Escape)
                                             text.Text = br.EditingLabelInitialText;
                                           // Do not call StopEditLabel if escape is pressed - let PART_TextBox_LostKeyboardFocus to do this, because 
                                           //  it can call IBrowserEvents().OnRenameNode and OnRenameBothNodesInPair of the parent. 

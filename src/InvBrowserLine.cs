@@ -38,6 +38,7 @@ internal class InvBrowserLine : FrameworkElement
         _HorPen.DashCap = PenLineCap.Flat;
         _HorPen.Freeze();
         AddLine(this);
+        Loaded += InvBrowserLine_Loaded;
     }
 
     private static void AddLine(InvBrowserLine line)

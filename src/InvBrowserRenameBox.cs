@@ -60,9 +60,9 @@ internal class InvBrowserRenameBox : TextBox
     protected override void OnInitialized(System.EventArgs e)
     {
         base.OnInitialized(e);
-        // Takes focus and selects all on creation, so typing replaces the whole name at once.
-        Focus();
-        SelectAll();
+        // Takes focus and selects all once in the window (focus fails before), so typing replaces
+        // the whole name at once.
+        Loaded += (sender, args) => { Focus(); SelectAll(); };
     }
 
     protected override void OnContextMenuOpening(ContextMenuEventArgs e)

@@ -133,7 +133,7 @@ namespace Autodesk.Inventor.IPC
         throw new InvalidOperationException($"No handler is registered for the message '{messageName}'.");
       using var replies = new MemoryStream();
       using (var writer = new BinaryWriter(replies))
-        handler(messageName, new BinaryReader(new MemoryStream(inputs ?? Array.Empty<byte>())), writer);
+        handler(messageName, new BinaryReader(new MemoryStream(inputs)), writer);
       return replies.ToArray();
     }
 

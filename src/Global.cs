@@ -144,7 +144,7 @@ namespace Autodesk.Inventor.UIModel.Browser
                 ushort icoIndex = icoVector.NativeIndexToThisIndex(nNativeIconIndex);
                 var icon = Imaging.CreateBitmapSourceFromHIcon(hIcon, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
                 if (icoIndex == ushort.MaxValue)
-                    icoVector.AddNew(nNativeIconIndex, icon);
+                    icoIndex = icoVector.AddNew(nNativeIconIndex, icon);
                 else
                     icoVector[icoIndex] = icon;
                 return icoIndex;
@@ -246,8 +246,9 @@ namespace Autodesk.Inventor.UIModel.Browser
             int lastIndex = -1;
             // lastIndex is the last character already emitted. Ranges that end at or before it are
             // skipped, starts that overlap it move to lastIndex + 1, and ends are clamped to the
-            // last character. For example, "Extrude1" with [0,2] and [1,4] gives "Ext" and "ru"
-            // highlighted, then "de1" plain.
+            // last character; a range left empty (a start past the text end) emits nothing. For
+            // example, "Extrude1" with [0,2] and [1,4] gives "Ext" and "ru" highlighted, then "de1"
+            // plain.
             for (int i = 0; i < hpos.GetLength(0); ++i) {
                 int startPos = hpos[i, 0];
                 int endPos = hpos[i, 1];
@@ -263,8 +264,8 @@ namespace Autodesk.Inventor.UIModel.Browser
                         tb.Inlines.Add(str.Substring(lastIndex + 1, startPos - lastIndex - 1));
                     }
                     tb.Inlines.Add(new Run(str.Substring(startPos, endPos-startPos + 1)) {Background = _HighlightBrush } );
+                    lastIndex = endPos;
                 }
-                lastIndex = endPos;
                 // Once the text end is reached, later ranges cannot add anything.
                 if (lastIndex == str.Length - 1)
                     break;

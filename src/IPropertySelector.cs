@@ -4,8 +4,8 @@ using System.Windows;
 namespace Autodesk.Inventor.UIModel.Browser
 {
   /// <summary>
-  /// The template is cached in a static field on the first entry that qualifies, and is then
-  /// returned for every item regardless of that item's flags. Until then it returns null.
+  /// The template is cached in a static field on the first entry that qualifies, and is returned
+  /// only for items whose flag is set; other items get null.
   /// </summary>
   internal class IPropertySelector : DataTemplateSelector // Whether to show the IPropertyDataTemplate
   {
@@ -22,7 +22,7 @@ namespace Autodesk.Inventor.UIModel.Browser
             _DataTemplate = element.FindResource("IPropertyButtonDataTemplate") as DataTemplate;
         }
       }
-      return _DataTemplate;
+      return (item as InvBrowserEntry)?.IsExtraInformationEnabled == true ? _DataTemplate : null;
     }
   }
 
@@ -44,7 +44,7 @@ namespace Autodesk.Inventor.UIModel.Browser
             _DataTemplate = element.FindResource("EditScopeEnabledButtonDataTemplate") as DataTemplate;
         }
       }
-      return _DataTemplate;
+      return (item as InvBrowserEntry)?.IsEditScopeEnabledDisplayed == true ? _DataTemplate : null;
     }
   }
 
@@ -66,7 +66,7 @@ namespace Autodesk.Inventor.UIModel.Browser
             _DataTemplate = element.FindResource("EditScopeMemberButtonDataTemplate") as DataTemplate;
         }
       }
-      return _DataTemplate;
+      return (item as InvBrowserEntry)?.IsEditScopeMemberDisplayed == true ? _DataTemplate : null;
     }
   }
 
@@ -88,7 +88,7 @@ namespace Autodesk.Inventor.UIModel.Browser
             _DataTemplate = element.FindResource("EditScopeGlobalButtonDataTemplate") as DataTemplate;
         }
       }
-      return _DataTemplate;
+      return (item as InvBrowserEntry)?.IsEditScopeGlobalDisplayed == true ? _DataTemplate : null;
     }
   }
 }

@@ -656,7 +656,7 @@ namespace Autodesk.Inventor.UIModel.Browser
                 }
                 // The reply is the window handle of the hosting control, or 0 when it could not be
                 // hosted.
-                if (control.IsValid) {
+                if (control != null && control.IsValid) {
                     // The HWND is sent as a 64-bit value so the reply is the same size on every
                     // platform.
                     replies.Write(control.Hwnd.Handle.ToInt64());
@@ -681,6 +681,12 @@ namespace Autodesk.Inventor.UIModel.Browser
                     // The hidden root entry is kept expanded so top-level nodes are visible as
                     // soon as they are added.
                     root.RootEntry.IsExpanded = true;
+                }
+                else
+                {
+                    // An unknown browser id gets a zero handle, as HitTest answers.
+                    replies.Write(0UL);
+                    return;
                 }
             }
             else

@@ -508,7 +508,7 @@ namespace Autodesk.Inventor.UIModel.Browser
             {
                 if (value == _NodeDepth) return;
                 _NodeDepth = value;
-                _NotifyPropertyChanged("NodePath");
+                _NotifyPropertyChanged("NodeDepth");
             }
         }
 
@@ -1134,6 +1134,9 @@ namespace Autodesk.Inventor.UIModel.Browser
 
             if (BrowserRoot.SearchState == SearchStatus.Searching)
                 child.StartSearch();
+            // An expanded child is listed and brings its rows, as removal expects.
+            if (child.IsExpanded)
+                OnChildExpandChanged(child);
 
             ++VisibleDescendantCount; // fire the change event..
         }
@@ -1170,12 +1173,14 @@ namespace Autodesk.Inventor.UIModel.Browser
         }
 
         /// <summary>
-        /// The count is reset in one step, so the delta reaches expanded ancestors once.
+        /// The count is reset in one step, so the delta reaches expanded ancestors once. The last
+        /// unfiltered child is dropped with the children, so the next child added takes its place.
         /// </summary>
         public void Clear()
         {
             _Items.Clear();
             _ExpandedChildren = null;
+            _LastUnfilteredChild = null;
             VisibleDescendantCount = 0;
         }
         /// <summary>

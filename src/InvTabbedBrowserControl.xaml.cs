@@ -355,9 +355,9 @@ namespace Autodesk.Inventor.UIModel.Browser
         if (kvp.Value.Root.BrowserId == browserId && kvp.Key.Id == tabId)
         {
           // Both the tab and its browser are hidden, so a hidden tab cannot leave its content
-          // showing.
+          // showing. A shown browser is visible only while its tab is the active one.
           kvp.Key.Visibility = bShow ? Visibility.Visible : Visibility.Collapsed;
-          kvp.Value.Visibility = bShow ? Visibility.Visible : Visibility.Collapsed;
+          kvp.Value.Visibility = bShow && kvp.Key.IsActive ? Visibility.Visible : Visibility.Collapsed;
           return true;
         }
       }

@@ -691,29 +691,29 @@ namespace Autodesk.Inventor.UIModel.Browser
             }
             else
             {
-                InvBrowserEntry firstEntry;
-                firstEntry = InvBrowserEntry.FromHandle(hParent);
-                entry = firstEntry.BrowserRoot.CreateEntry(text);
+                InvBrowserEntry parentEntry;
+                parentEntry = InvBrowserEntry.FromHandle(hParent);
+                entry = parentEntry.BrowserRoot.CreateEntry(text);
                 if (TVI_FIRST == hNodeAfter)
                 {
-                    firstEntry.AddChildToHead(entry);
+                    parentEntry.AddChildToHead(entry);
                 }
                 else if (TVI_LAST == hNodeAfter)
                 {
-                    firstEntry.AddChild(entry);
+                    parentEntry.AddChild(entry);
                 }
                 else
                 {
                     InvBrowserEntry afterEntry = InvBrowserEntry.FromHandle(hNodeAfter);
                     if (afterEntry != null)
                     {
-                        firstEntry.AddChildAfter(entry, afterEntry);
+                        parentEntry.AddChildAfter(entry, afterEntry);
                     }
                     else
                     {
                         // An after-node handle that no longer resolves falls back to appending, so
                         // the insert is not lost.
-                        firstEntry.AddChild(entry);
+                        parentEntry.AddChild(entry);
                     }
                 }
             }
@@ -1076,30 +1076,30 @@ namespace Autodesk.Inventor.UIModel.Browser
         {
             InvTabbedBrowserControl control = InvTabbedBrowserControl.FindWithBrowserId(browserId);
             if (control != null) {
-                control.ShowTopSepartor(bShow);
+                control.ShowTopSeparator(bShow);
             }
         }
 
         [MessageHandlerExAttribute]
         private void StartEntrySearch(ulong hNode)
         {
-            InvBrowserEntry handle = InvBrowserEntry.FromHandle(hNode);
-            if (handle == null)
+            InvBrowserEntry entry = InvBrowserEntry.FromHandle(hNode);
+            if (entry == null)
             {
                 return;
             }
-            InvBrowserRoot browserRoot = handle.BrowserRoot;
+            InvBrowserRoot browserRoot = entry.BrowserRoot;
             if (browserRoot == null)
             {
                 return;
             }
             browserRoot.SearchState = SearchStatus.Searching;
-            if (!handle.HasChildSearchResult)
+            if (!entry.HasChildSearchResult)
             {
-                handle.StartSearch();
+                entry.StartSearch();
                 // When the node has no child search result yet, the search is also started on the
                 // second ancestor, unless that ancestor already has one.
-                InvBrowserEntry secondAncestor = handle.SecondAncestor;
+                InvBrowserEntry secondAncestor = entry.SecondAncestor;
                 if (secondAncestor != null && !secondAncestor.HasChildSearchResult)
                 {
                     secondAncestor.StartSearch();
@@ -1109,7 +1109,7 @@ namespace Autodesk.Inventor.UIModel.Browser
             {
                 // A node that already has a matching child is not itself marked as a search
                 // result.
-                handle.IsSearchResult = false;
+                entry.IsSearchResult = false;
             }
         }
 

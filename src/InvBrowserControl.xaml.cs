@@ -24,7 +24,7 @@ namespace Autodesk.Inventor.UIModel.Browser
             public DelayedEditLabelAction(InvBrowserControl parent)
             {
                 // Fires once, 500 ms after scheduling, at Input priority on this control's
-                // dispatcher. The handler stops the timer itself, so each call to Shedule produces
+                // dispatcher. The handler stops the timer itself, so each call to Schedule produces
                 // at most one edit attempt.
                 _timer = new DispatcherTimer(TimeSpan.FromMilliseconds(500), DispatcherPriority.Input,
                 (sender, e) =>
@@ -48,7 +48,7 @@ namespace Autodesk.Inventor.UIModel.Browser
                 _entry = null;
             }
 
-            public void Shedule(InvBrowserEntry entry)
+            public void Schedule(InvBrowserEntry entry)
             {
                 _entry = entry;
                 _timer.Start();
@@ -61,9 +61,9 @@ namespace Autodesk.Inventor.UIModel.Browser
             }
         }
 
-        public void SeduleDelayedEditLabel(InvBrowserEntry entry)
+        public void ScheduleDelayedEditLabel(InvBrowserEntry entry)
         {
-            _delayedEditLabelAction.Shedule(entry);
+            _delayedEditLabelAction.Schedule(entry);
         }
 
         public void CancelDelayedEditLabel()
@@ -873,11 +873,11 @@ namespace Autodesk.Inventor.UIModel.Browser
             // The factor is how far, in pixels, the pointer is inside the scroll border. At 1 or 2
             // pixels, one line is scrolled and false is returned. From 3 to 5, one line and true.
             // Above 5, (factor - 5) * 3 lines; for example, factor 8 gives 9 lines.
-            bool bDraging = nScrollFactor > 2;
+            bool bDragging = nScrollFactor > 2;
             int snTimes = nScrollFactor > 5 ? (nScrollFactor - 5) * 3 : 1;
             for (int i = 0; i < snTimes; ++i)
                 scrollAction();
-            return bDraging;
+            return bDragging;
         }
 
         internal bool DragScroll(Point ptScreen)
@@ -890,43 +890,43 @@ namespace Autodesk.Inventor.UIModel.Browser
             if (scrollContentPresenter == null)
                 return false;
 
-            bool bDraging = false;
+            bool bDragging = false;
             var pt = scrollContentPresenter.PointFromScreen(ptScreen);
 
             // Horizontal Scroll
             int x = Convert.ToInt32(pt.X);
             // This is the distance into the left border band. For example, x = 3 gives 7. At or
             // beyond the edge (x <= 0), three pages are scrolled instead of lines.
-            int rightWidth = SCROLL_BORDER - x;
-            if (rightWidth > 0 && scrollViewer.HorizontalOffset > 0)
+            int leftInset = SCROLL_BORDER - x;
+            if (leftInset > 0 && scrollViewer.HorizontalOffset > 0)
             {
                 if (x <= 0)
                 {
-                    bDraging = true;
+                    bDragging = true;
                     for (int i = 0; i < SCROLL_FAST_MULTIPLIER; ++i)
                         scrollViewer.PageLeft();
                 }
                 else
                 {
-                    bDraging = ScrollHelper(rightWidth, scrollViewer.LineLeft);
+                    bDragging = ScrollHelper(leftInset, scrollViewer.LineLeft);
                 }
             }
             else
             {
                 // This is the distance into the right border band. For example, with a width of
                 // 200 and x = 196, it is 6, giving 3 line scrolls.
-                int leftWidth = x - (Convert.ToInt32((scrollContentPresenter.ActualWidth) - SCROLL_BORDER));
-                if (leftWidth > 0 && (scrollViewer.HorizontalOffset < scrollViewer.ScrollableWidth))
+                int rightInset = x - (Convert.ToInt32((scrollContentPresenter.ActualWidth) - SCROLL_BORDER));
+                if (rightInset > 0 && (scrollViewer.HorizontalOffset < scrollViewer.ScrollableWidth))
                 {
                     if (x >= scrollContentPresenter.ActualWidth)
                     {
-                        bDraging = true;
+                        bDragging = true;
                         for (int i = 0; i < SCROLL_FAST_MULTIPLIER; ++i)
                             scrollViewer.PageRight();
                     }
                     else
                     {
-                        bDraging = ScrollHelper(leftWidth, scrollViewer.LineRight);
+                        bDragging = ScrollHelper(rightInset, scrollViewer.LineRight);
                     }
                 }
             }
@@ -936,41 +936,41 @@ namespace Autodesk.Inventor.UIModel.Browser
             // The vertical case mirrors the horizontal one. A result of true from either axis
             // makes the method return true, unless a later slow vertical step overwrites it with
             // false.
-            int downWidth = SCROLL_BORDER - y;
-            if (downWidth > 0 && (scrollViewer.VerticalOffset > 0))
+            int topInset = SCROLL_BORDER - y;
+            if (topInset > 0 && (scrollViewer.VerticalOffset > 0))
             {
                 if (y <= 0)
                 {
-                    bDraging = true;
+                    bDragging = true;
                     for (int i = 0; i < SCROLL_FAST_MULTIPLIER; ++i)
                         scrollViewer.PageUp();
                 }
                 else
                 {
-                    bDraging = ScrollHelper(downWidth, scrollViewer.LineUp);
+                    bDragging = ScrollHelper(topInset, scrollViewer.LineUp);
                 }
             }
             else
             {
                 // Distance into the bottom border band, measured against the presenter's actual
                 // height.
-                int upWidth = y - (Convert.ToInt32((scrollContentPresenter.ActualHeight) - SCROLL_BORDER));
-                if (upWidth > 0 && (scrollViewer.VerticalOffset < scrollViewer.ScrollableHeight))
+                int bottomInset = y - (Convert.ToInt32((scrollContentPresenter.ActualHeight) - SCROLL_BORDER));
+                if (bottomInset > 0 && (scrollViewer.VerticalOffset < scrollViewer.ScrollableHeight))
                 {
                     if (y >= scrollContentPresenter.ActualHeight)
                     {
-                        bDraging = true;
+                        bDragging = true;
                         for (int i = 0; i < SCROLL_FAST_MULTIPLIER; ++i)
                             scrollViewer.PageDown();
                     }
                     else
                     {
-                        bDraging = ScrollHelper(upWidth, scrollViewer.LineDown);
+                        bDragging = ScrollHelper(bottomInset, scrollViewer.LineDown);
                     }
                 }
             }
 
-            return bDraging;
+            return bDragging;
         }
 
         /// <summary>
@@ -1181,8 +1181,8 @@ namespace Autodesk.Inventor.UIModel.Browser
 
         private void PART_TextBlock_ToolTipOpening(object sender, ToolTipEventArgs e)
         {
-            var hightLightTextBlock = sender as HighlightTextBlock;
-            DependencyObject parent = VisualTreeHelper.GetParent(hightLightTextBlock);
+            var highlightTextBlock = sender as HighlightTextBlock;
+            DependencyObject parent = VisualTreeHelper.GetParent(highlightTextBlock);
             while (parent != null)
             {
                 if (parent is ScrollContentPresenter)
@@ -1192,9 +1192,9 @@ namespace Autodesk.Inventor.UIModel.Browser
             if (parent != null)
             {
                 var parentScrollContentPresenter = parent as ScrollContentPresenter;
-                var point = hightLightTextBlock.TranslatePoint(new Point(0,0), parentScrollContentPresenter);
+                var point = highlightTextBlock.TranslatePoint(new Point(0,0), parentScrollContentPresenter);
                 var textLeftX = point.X;
-                var textRightX = point.X + hightLightTextBlock.ActualWidth;
+                var textRightX = point.X + highlightTextBlock.ActualWidth;
                 // The tooltip is suppressed when the text is fully visible horizontally inside the
                 // scroll area, or when no scroll content presenter encloses it. It shows only for
                 // clipped text.

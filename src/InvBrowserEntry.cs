@@ -1463,7 +1463,7 @@ namespace Autodesk.Inventor.UIModel.Browser
             // Checked before reselection; starting an edit skips the reselection on release.
             if (_CanStartEditLabel(part))
             {
-                BrowserRoot.UI.SeduleDelayedEditLabel(this);
+                BrowserRoot.UI.ScheduleDelayedEditLabel(this);
                 return;
             }
             if ((Keyboard.Modifiers & ModifierKeys.Shift) == 0 || BrowserRoot.UI.LastSelectedItem == null)

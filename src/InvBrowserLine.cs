@@ -110,19 +110,19 @@ internal class InvBrowserLine : FrameworkElement
         pen.Freeze();
 
         double x = -_ToggleOffset;
-        double y = 0;
+        double lineX = 0;
         for (int i = 0; i < LastChildArray.Count; i++)
         {
             x += _Indent;
             // Snaps to the centre of a device pixel in control coordinates. Example: pixel 1,
             // OffsetX 3.2, x 8: round(11.2) = 11, (11 + .5) - 3.2 = 8.3.
-            y = Math.Round((trans.OffsetX + x) / _PixelSize, MidpointRounding.AwayFromZero);
-            y = (y + .5) * _PixelSize - trans.OffsetX;
+            lineX = Math.Round((trans.OffsetX + x) / _PixelSize, MidpointRounding.AwayFromZero);
+            lineX = (lineX + .5) * _PixelSize - trans.OffsetX;
             // A false entry means that level's ancestor has further siblings, so its vertical line
             // runs the full row height.
             if (!LastChildArray[i])
             {
-                drawingContext.DrawLine(pen, new Point(y, 0), new Point(y, _LineHeight + .5 * _PixelSize));
+                drawingContext.DrawLine(pen, new Point(lineX, 0), new Point(lineX, _LineHeight + .5 * _PixelSize));
             }
         }
         // Snaps to a two-pixel grid so the horizontal dots stay in phase. Example: pixel 1,
@@ -132,12 +132,12 @@ internal class InvBrowserLine : FrameworkElement
         // A last child gets only a half-height stub down to its connector.
         if (LastChildArray[LastChildArray.Count - 1])
         {
-            drawingContext.DrawLine(pen, new Point(y, 0), new Point(y, hy));
+            drawingContext.DrawLine(pen, new Point(lineX, 0), new Point(lineX, hy));
         }
         hy -= .5 * _PixelSize;
         var horPen = _HorPen.Clone();
         horPen.Brush = Application.Current.Resources["BRTreeLine"] as System.Windows.Media.Brush;
         // Connector runs from the innermost column _Indent - _ToggleOffset (8) units to the right.
-        drawingContext.DrawLine(horPen, new Point(y, hy), new Point(y + _Indent - _ToggleOffset, hy));
+        drawingContext.DrawLine(horPen, new Point(lineX, hy), new Point(lineX + _Indent - _ToggleOffset, hy));
     }
 }

@@ -100,7 +100,7 @@ namespace Autodesk.Inventor.UIModel.Browser
       set { this.SetValue(ForcedBreadCrumbOffProperty, value); }
     }
 
-    public void ShowTopSepartor(bool bShow)
+    public void ShowTopSeparator(bool bShow)
     {
       _blueSeparator.Visibility = bShow ? Visibility.Visible : Visibility.Collapsed;
     }
@@ -117,19 +117,19 @@ namespace Autodesk.Inventor.UIModel.Browser
         // An empty or null tab text falls back to the localized default breadcrumb name.
         tabText = ResourceModules.StringResources["BR_DefaultBreadCrumbName"] as string;
       }
-      InvTabbedBrowserControl _thiz = null;
+      InvTabbedBrowserControl control = null;
       // Tabs with the same tabbedBrowserControlId share one control, and each call adds one
       // breadcrumb item to it.
-      _thiz = Find(tabbedBrowserControlId);
-      if (_thiz == null)
+      control = Find(tabbedBrowserControlId);
+      if (control == null)
       {
-        _thiz = new InvTabbedBrowserControl() { Id = tabbedBrowserControlId };
+        control = new InvTabbedBrowserControl() { Id = tabbedBrowserControlId };
       }
       else
       {
         bCreated = false;
       }
-      var item = _thiz._crumbCtrl.CreateItem(tabText);
+      var item = control._crumbCtrl.CreateItem(tabText);
       item.Id = tabId;
       item.Editable = false;
       // Braces are doubled so the id survives String.Format below. The {{0}} there stays as a
@@ -137,8 +137,8 @@ namespace Autodesk.Inventor.UIModel.Browser
       // "BrowserBreadCrumb_{0}.{A}".
       var sIdEscaped = tabbedBrowserControlId.Replace("{", "{{").Replace("}", "}}");  // 显式转义
       item.AutomationIdFormat = String.Format("BrowserBreadCrumb_{{0}}.{0}", sIdEscaped);
-      _thiz._BindBreadCrumbToBrowser(item, root.UI);
-      return _thiz;
+      control._BindBreadCrumbToBrowser(item, root.UI);
+      return control;
     }
 
     internal HwndSource Hwnd { get; set; }
@@ -149,10 +149,10 @@ namespace Autodesk.Inventor.UIModel.Browser
     /// </summary>
     public static int UnhostBrowser(UInt64 browserId, string tabId)
     {
-      var _thiz = FindWithBrowserId(browserId);
-      if (_thiz != null)
+      var control = FindWithBrowserId(browserId);
+      if (control != null)
       {
-        return _thiz._UnhostBrowser(browserId, tabId);
+        return control._UnhostBrowser(browserId, tabId);
       }
       return 0;
     }
@@ -185,34 +185,34 @@ namespace Autodesk.Inventor.UIModel.Browser
     //Static methods
     public static void ShowBrowser(UInt64 browserId, string tabId, bool bShow)
     {
-      var _thiz = FindWithBrowserId(browserId);
-      if (_thiz != null)
+      var control = FindWithBrowserId(browserId);
+      if (control != null)
       {
-        _thiz._ShowBrowser(browserId, tabId, bShow);
+        control._ShowBrowser(browserId, tabId, bShow);
       }
     }
 
     public static void ActivateBrowser(UInt64 browserId, string tabId)
     {
-      var _thiz = FindWithBrowserId(browserId);
-      if (_thiz != null)
+      var control = FindWithBrowserId(browserId);
+      if (control != null)
       {
-        _thiz._ActivateBrowser(browserId, tabId);
+        control._ActivateBrowser(browserId, tabId);
       }
     }
 
     public static bool IsActiveTab(UInt64 browserId, string tabId)
     {
-      var _thiz = FindWithBrowserId(browserId);
-      return _thiz != null && _thiz._IsActiveTab(browserId, tabId);
+      var control = FindWithBrowserId(browserId);
+      return control != null && control._IsActiveTab(browserId, tabId);
     }
 
     public static void EnableAllTabs(UInt64 browserId, bool bEnable)
     {
-      var _thiz = FindWithBrowserId(browserId);
-      if (_thiz != null)
+      var control = FindWithBrowserId(browserId);
+      if (control != null)
       {
-        _thiz._EnableAllTabs(browserId, bEnable);
+        control._EnableAllTabs(browserId, bEnable);
       }
     }
 
@@ -222,11 +222,11 @@ namespace Autodesk.Inventor.UIModel.Browser
     /// </summary>
     public static bool UpdateHostTabText(UInt64 browserId, string tabId, string newText)
     {
-      var _thiz = FindWithBrowserId(browserId);
-      if (_thiz == null)
+      var control = FindWithBrowserId(browserId);
+      if (control == null)
         return false;
 
-      foreach (var kvp in _thiz._browsersMap)
+      foreach (var kvp in control._browsersMap)
       {
         if (String.Equals(kvp.Key.Id, tabId, StringComparison.CurrentCultureIgnoreCase) && kvp.Value.Root.BrowserId == browserId)
         {

@@ -807,9 +807,9 @@ namespace Autodesk.Inventor.UIModel.Browser
         private void RefreshBrowserIcon(uint nNativeIconIndex, bool bIsStateIcon)
         {
             ushort iconId = Global.RefreshBrowserIcon(nNativeIconIndex, bIsStateIcon);
-            // 0xffff from RefreshBrowserIcon means no icon maps to this index, so the browsers are
-            // not notified.
-            if (iconId != 0xffff) {
+            // ushort.MaxValue from RefreshBrowserIcon means no icon maps to this index, so the
+            // browsers are not notified.
+            if (iconId != ushort.MaxValue) {
                 InvBrowserRoot.OnIconRefreshed(iconId, bIsStateIcon);
             }
         }
@@ -1020,7 +1020,7 @@ namespace Autodesk.Inventor.UIModel.Browser
             InvBrowserSearchResultType type = (InvBrowserSearchResultType) Enum.ToObject(typeof(InvBrowserSearchResultType), typeValue);
             // A zero type is dropped before the match ranges are read. Any bytes still in the
             // message stay unread, and the entry is left untouched.
-            if ((int) type == 0)
+            if (type == InvBrowserSearchResultType.Unknown)
             {
                 return;
             }
@@ -1041,9 +1041,9 @@ namespace Autodesk.Inventor.UIModel.Browser
                 }
             }
             InvBrowserEntry entry = InvBrowserEntry.FromHandle(handle);
-            // Bit 2 of the result type marks results that carry extra text. Only those take
-            // extraInfo, although the string is always read first from the stream.
-            if (2 == (2 & (int) type))
+            // The IProperty bit of the result type marks results that carry extra text. Only those
+            // take extraInfo, although the string is always read first from the stream.
+            if ((type & InvBrowserSearchResultType.IProperty) == InvBrowserSearchResultType.IProperty)
             {
                 entry.IsExtraInformationEnabled = true;
                 entry.ExtraInformation = extraInfo;

@@ -873,8 +873,8 @@ namespace Autodesk.Inventor.UIModel.Browser
             // The factor is how far, in pixels, the pointer is inside the scroll border. At 1 or 2
             // pixels, one line is scrolled and false is returned. From 3 to 5, one line and true.
             // Above 5, (factor - 5) * 3 lines; for example, factor 8 gives 9 lines.
-            bool bDragging = nScrollFactor > 2;
-            int snTimes = nScrollFactor > 5 ? (nScrollFactor - 5) * 3 : 1;
+            bool bDragging = nScrollFactor > SCROLL_BORDER_SLOW;
+            int snTimes = nScrollFactor > SCROLL_BORDER_FAST ? (nScrollFactor - SCROLL_BORDER_FAST) * SCROLL_FAST_MULTIPLIER : 1;
             for (int i = 0; i < snTimes; ++i)
                 scrollAction();
             return bDragging;
@@ -1087,8 +1087,8 @@ namespace Autodesk.Inventor.UIModel.Browser
                 // on doubles. To be conservative, we check if the change differs from 0 by more than
                 // 1E-6.  If so, we know it was a legitimate change.
 
-                bool horizontalChanged = Math.Abs(scrollChanged.HorizontalChange) > 1E-6;
-                bool verticalChanged = Math.Abs(scrollChanged.VerticalChange) > 1E-6;
+                bool horizontalChanged = Math.Abs(scrollChanged.HorizontalChange) > BrowserConsts.SCROLL_DETECTION;
+                bool verticalChanged = Math.Abs(scrollChanged.VerticalChange) > BrowserConsts.SCROLL_DETECTION;
 
                 if (horizontalChanged || verticalChanged)
                 {

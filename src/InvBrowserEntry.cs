@@ -856,13 +856,13 @@ namespace Autodesk.Inventor.UIModel.Browser
         }
 
         /// <summary>
-        /// mFontStyle bits: 1 bold, 2 italic, 4 underline, 8 strikethrough.
+        /// mFontStyle holds the BrowserEntryFontStyle bits.
         /// </summary>
         public FontWeight FontWeight
         {
             get
             {
-                if ((mFontStyle & 1u) != 0u)
+                if ((mFontStyle & BrowserEntryFontStyle.FONT_Bold) != 0u)
                     return FontWeights.Bold;
                 return FontWeights.Normal;
             }
@@ -872,7 +872,7 @@ namespace Autodesk.Inventor.UIModel.Browser
         {
             get
             {
-                if ((mFontStyle & 2u) != 0u)
+                if ((mFontStyle & BrowserEntryFontStyle.FONT_Italic) != 0u)
                     return FontStyles.Italic;
                 return FontStyles.Normal;
             }
@@ -881,18 +881,18 @@ namespace Autodesk.Inventor.UIModel.Browser
         [UiaElementSerializationVisibility(UiaElementSerializationVisibility.EntireContent)]
         public bool IsStrikeThrough
         {
-            get { return (mFontStyle & 8u) == 8u; }
+            get { return (mFontStyle & BrowserEntryFontStyle.FONT_StrikeThru) == BrowserEntryFontStyle.FONT_StrikeThru; }
         }
 
         public TextDecorationCollection TextDecorations
         {
             get
             {
-                // Underline wins over strikethrough here, while IsStrikeThrough reads bit 8 on its
-                // own.
-                if ((mFontStyle & 4u) == 4u)
+                // Underline wins over strikethrough here, while IsStrikeThrough reads its bit on
+                // its own.
+                if ((mFontStyle & BrowserEntryFontStyle.FONT_Underline) == BrowserEntryFontStyle.FONT_Underline)
                     return System.Windows.TextDecorations.Underline;
-                if ((mFontStyle & 8u) == 8u)
+                if ((mFontStyle & BrowserEntryFontStyle.FONT_StrikeThru) == BrowserEntryFontStyle.FONT_StrikeThru)
                     return System.Windows.TextDecorations.Strikethrough;
                 return null;
             }

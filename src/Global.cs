@@ -430,7 +430,7 @@ namespace Autodesk.Inventor.UIModel.Browser
         {
             using (new Autodesk.UiaSupport.UIAKeyDown(Autodesk.UiaSupport.VirtualKeyShort.CONTROL))
             using (new Autodesk.UiaSupport.UIAKeyDown(Autodesk.UiaSupport.VirtualKeyShort.LBUTTON)) {
-                var entries = new List<Browser.InvBrowserEntry>() { entry };
+                var entries = new List<InvBrowserEntry>() { entry };
                 BrowserUtil.WithValidBrowserEvents(x => x.OnSelectedNodes(entry.BrowserRoot, entries, false));
             }
         }

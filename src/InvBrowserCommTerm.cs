@@ -180,7 +180,7 @@ namespace Autodesk.Inventor.UIModel.Browser
             }
             // The cursor handle is wrapped as owned, so the SafeHandle releases it when the cursor
             // is freed.
-            return CursorInteropHelper.Create((SafeHandle) new SafeCursorHandle(new IntPtr(cursorHandle), true));
+            return CursorInteropHelper.Create(new SafeCursorHandle(new IntPtr(cursorHandle), true));
         }
 
         public void TryCloseContextMenu()
@@ -352,7 +352,7 @@ namespace Autodesk.Inventor.UIModel.Browser
         {
             InvBrowserRoot root = InvBrowserRoot.Find(browserId);
             if (root != null) {
-                Point point = new Point((double) x, (double) y);
+                Point point = new Point(x, y);
                 // The host sends screen coordinates, which are converted to browser-local before
                 // the drag test.
                 point = root.UI.PointFromScreen(point);
@@ -365,7 +365,7 @@ namespace Autodesk.Inventor.UIModel.Browser
         {
             InvBrowserRoot root = InvBrowserRoot.Find(browserId);
             if (root != null) {
-                bool value = root.UI.DragScroll(new Point((double) x, (double) y));
+                bool value = root.UI.DragScroll(new Point(x, y));
                 replies.Write(value);
             }
         }
@@ -624,7 +624,7 @@ namespace Autodesk.Inventor.UIModel.Browser
             if (root == null) {
                 replies.Write(0UL);
             } else {
-                Point pt = new Point((double) x, (double) y);
+                Point pt = new Point(x, y);
                 Point point = root.UI.PointFromScreen(pt);
                 InvBrowserEntry item = root.HitTest(point);
                 if (item == null) {
@@ -642,8 +642,7 @@ namespace Autodesk.Inventor.UIModel.Browser
             if (root == null) {
                 replies.Write(0UL);
             } else {
-                bool bCreateHost = false;
-                InvTabbedBrowserControl control = InvTabbedBrowserControl.HostBrowser(root, hostId, tabId, tabText, out bCreateHost);
+                InvTabbedBrowserControl control = InvTabbedBrowserControl.HostBrowser(root, hostId, tabId, tabText, out bool bCreateHost);
                 // A host window is created only the first time this host id is used. Later calls
                 // reuse the existing control and its window.
                 if (bCreateHost && (control != null)) {
@@ -691,8 +690,7 @@ namespace Autodesk.Inventor.UIModel.Browser
             }
             else
             {
-                InvBrowserEntry parentEntry;
-                parentEntry = InvBrowserEntry.FromHandle(hParent);
+                InvBrowserEntry parentEntry = InvBrowserEntry.FromHandle(hParent);
                 entry = parentEntry.BrowserRoot.CreateEntry(text);
                 if (TVI_FIRST == hNodeAfter)
                 {
@@ -760,8 +758,7 @@ namespace Autodesk.Inventor.UIModel.Browser
         [MessageHandlerExAttribute]
         private void IsNodePreselected(ulong browserId, ulong hNode, BinaryWriter replies)
         {
-            InvBrowserEntry entry = null;
-            entry = InvBrowserEntry.FromHandle(hNode);
+            InvBrowserEntry entry = InvBrowserEntry.FromHandle(hNode);
             // An unknown handle reads as "not preselected".
             replies.Write((entry != null) ? entry.IsPreselection : false);
         }
@@ -838,8 +835,7 @@ namespace Autodesk.Inventor.UIModel.Browser
             InvBrowserRoot root = InvBrowserRoot.Find(browserId);
             if (root != null)
             {
-                InvBrowserEntry entry;
-                entry = InvBrowserEntry.FromHandle(hNode);
+                InvBrowserEntry entry = InvBrowserEntry.FromHandle(hNode);
                 if (bSelect)
                 {
                     root.SelectItem(entry);
@@ -885,8 +881,7 @@ namespace Autodesk.Inventor.UIModel.Browser
                 }
                 else
                 {
-                    InvBrowserEntry entry;
-                    entry = InvBrowserEntry.FromHandle(hNode);
+                    InvBrowserEntry entry = InvBrowserEntry.FromHandle(hNode);
                     root.SetInsertMark(entry, bAfter);
                 }
             }
@@ -964,8 +959,7 @@ namespace Autodesk.Inventor.UIModel.Browser
         [MessageHandlerExAttribute]
         private void UpdateNodeAttributes(ulong hNode, string text, bool bForeVis, uint clrForeground, uint clrBackground, uint fontStyle, bool bUpdateHasChildren, bool bNodeHasChildren, uint nNativeIconIndex, uint nFirstStateIconIndex, uint nSecondStateIconIndex)
         {
-            InvBrowserEntry entry;
-            entry = InvBrowserEntry.FromHandle(hNode);
+            InvBrowserEntry entry = InvBrowserEntry.FromHandle(hNode);
             entry.SetNodeAttributes(bForeVis, clrForeground, clrBackground, fontStyle);
             if (bUpdateHasChildren)
             {
@@ -1016,8 +1010,7 @@ namespace Autodesk.Inventor.UIModel.Browser
         {
             string extraInfo = inputs._ReadString();
             ulong handle = inputs.ReadUInt64();
-            ushort typeValue = inputs.ReadUInt16();
-            InvBrowserSearchResultType type = (InvBrowserSearchResultType) Enum.ToObject(typeof(InvBrowserSearchResultType), typeValue);
+            InvBrowserSearchResultType type = (InvBrowserSearchResultType) inputs.ReadUInt16();
             // A zero type is dropped before the match ranges are read. Any bytes still in the
             // message stay unread, and the entry is left untouched.
             if (type == InvBrowserSearchResultType.Unknown)
@@ -1134,7 +1127,7 @@ namespace Autodesk.Inventor.UIModel.Browser
                 replies.Write(0.0);
                 replies.Write(0.0);
             } else {
-                Point point = new Point((double) x, (double) y);
+                Point point = new Point(x, y);
                 point = root.UI.PointFromScreen(point);
                 replies.Write(point.X);
                 replies.Write(point.Y);
@@ -1162,10 +1155,10 @@ namespace Autodesk.Inventor.UIModel.Browser
             } else {
                 InvBrowserRoot activeBrowser = control.ActiveBrowser;
                 if (activeBrowser != null) {
-                    System.Windows.Input.Key key = KeyInterop.KeyFromVirtualKey((int) nVirtualKeyId);
+                    Key key = KeyInterop.KeyFromVirtualKey((int) nVirtualKeyId);
                     // While a label is being edited every key goes to the browser. Otherwise only
                     // F2, which starts a rename, is claimed.
-                    if ((activeBrowser.ItemEditingLabel != null) || (key == System.Windows.Input.Key.F2)) {
+                    if ((activeBrowser.ItemEditingLabel != null) || (key == Key.F2)) {
                         replies.Write(1);
                     } else {
                         replies.Write(0);
@@ -1185,9 +1178,7 @@ namespace Autodesk.Inventor.UIModel.Browser
         /// </summary>
         private void WriteRectByGDISize(BinaryWriter replies, Point topLeft, Size size)
         {
-            uint width;
-            uint height;
-            InterOper.WPFSizeToGDISize(size, out width, out height);
+            InterOper.WPFSizeToGDISize(size, out uint width, out uint height);
             replies.Write((uint) topLeft.X);
             replies.Write((uint) topLeft.Y);
             replies.Write(((uint)topLeft.X) + width);

@@ -543,7 +543,7 @@ public class InvBrowserRoot : IList, INotifyCollectionChanged, INotifyPropertyCh
     {
         RootEntry = new InvBrowserEntry(this, true);
         _CreateHandle();
-        CollectionView cv = (CollectionView)CollectionViewSource.GetDefaultView(this);
+        ICollectionView cv = CollectionViewSource.GetDefaultView(this);
         if (cv.CanFilter)
         {
             // Hides entries with IsFiltered set; null and other items pass.
@@ -590,8 +590,7 @@ public class InvBrowserRoot : IList, INotifyCollectionChanged, INotifyPropertyCh
     /// </summary>
     public static bool DestroyBrowser(ulong browserId)
     {
-        InvBrowserRoot br = null;
-        if (_Browsers.TryGetValue(browserId, out br))
+        if (_Browsers.TryGetValue(browserId, out var br))
         {
             _Browsers.Remove(browserId);
             br?.Dispose();
@@ -601,8 +600,7 @@ public class InvBrowserRoot : IList, INotifyCollectionChanged, INotifyPropertyCh
 
     public static InvBrowserRoot Find(ulong browserId)
     {
-        InvBrowserRoot br = null;
-        _Browsers.TryGetValue(browserId, out br);
+        _Browsers.TryGetValue(browserId, out var br);
         return br;
     }
 
@@ -752,7 +750,6 @@ public class InvBrowserRoot : IList, INotifyCollectionChanged, INotifyPropertyCh
     /// </summary>
     private bool _GetInsertMark(Point pt, ref BrowserDropType dropType, out InvBrowserEntry entry)
     {
-        entry = null;
         entry = HitTest(pt);
         if (entry == null)
         {

@@ -117,10 +117,9 @@ namespace Autodesk.Inventor.UIModel.Browser
         // An empty or null tab text falls back to the localized default breadcrumb name.
         tabText = ResourceModules.StringResources["BR_DefaultBreadCrumbName"] as string;
       }
-      InvTabbedBrowserControl control = null;
       // Tabs with the same tabbedBrowserControlId share one control, and each call adds one
       // breadcrumb item to it.
-      control = Find(tabbedBrowserControlId);
+      InvTabbedBrowserControl control = Find(tabbedBrowserControlId);
       if (control == null)
       {
         control = new InvTabbedBrowserControl() { Id = tabbedBrowserControlId };

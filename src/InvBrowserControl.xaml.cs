@@ -571,7 +571,7 @@ namespace Autodesk.Inventor.UIModel.Browser
             e.Handled = true;
         }
 
-        // Browser Method 3, scroll content to vertical offset
+        // Scroll content to vertical offset
         private void ScrollToVerticalOffset(double offset)
         {
             // A pending entry request is discarded, so the offset wins. While frozen, the offset
@@ -601,7 +601,7 @@ namespace Autodesk.Inventor.UIModel.Browser
             }
         }
 
-        // Browser Method 4, scroll the entry to top
+        // Scroll the entry to top
         internal void ScrollToTop(InvBrowserEntry entry)
         {
             // With content scrolling on, the vertical offset counts items. The filtered flat index
@@ -638,7 +638,7 @@ namespace Autodesk.Inventor.UIModel.Browser
             return null;
         }
 
-        // Browser Method 5, scroll expansion into view, avoid recursive calls
+        // Scroll expansion into view, avoid recursive calls
         internal void ScrollExpansionIntoView(InvBrowserEntry entry)
         {
             var scrollViewer = GetScrollViewer();
@@ -661,7 +661,7 @@ namespace Autodesk.Inventor.UIModel.Browser
             }
         }
 
-        // Browser Method 6, return the rect of scroll content presenter to the screen
+        // Return the rect of scroll content presenter to the screen
         internal bool GetScrollContentRect(ref Point topLeft, ref Size size)
         {
             var scrollContentPresenter = GetScrollContentPresenter();
@@ -675,7 +675,7 @@ namespace Autodesk.Inventor.UIModel.Browser
             return false;
         }
 
-        // Browser Method 7, return the offset of the vertical/horizontal ScrollBar
+        // Return the offset of the vertical/horizontal ScrollBar
         internal double GetScrollBarOffset(bool bVertical)
         {
             double offset = 0;
@@ -708,7 +708,7 @@ namespace Autodesk.Inventor.UIModel.Browser
             return offset;
         }
 
-        // Browser Method 8, set the offset of the vertical/horizontal ScrollBar
+        // Set the offset of the vertical/horizontal ScrollBar
         internal double SetScrollBarOffset(double dOffset, bool bVertical)
         {
             double offset = 0;
@@ -730,7 +730,7 @@ namespace Autodesk.Inventor.UIModel.Browser
             return offset;
         }
 
-        // Browser Method 12 (a), return the rect of the ListBoxItem of the specified entry to the screen
+        // Return the rect of the ListBoxItem of the specified entry to the screen
         // > bTextOnly: return the text rect, the width is the text width, but the height is the item height
         // > bInScreen: true, return to the screen; false, return to visible region which is used internally
         internal bool GetItemRect(InvBrowserEntry entry, bool bTextOnly, bool bInScreen, ref Point topLeft, ref Size size)
